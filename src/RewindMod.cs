@@ -4,6 +4,8 @@ using UnityEngine.InputSystem;
 using WristRewind.Core;
 using Il2CppSLZ.Marrow;
 
+[assembly: MelonInfo(typeof(WristRewind.RewindMod), "WristRewind", "1.0.0", "WristRewind developers")]
+
 namespace WristRewind
 {
     public sealed class RewindMod : MelonMod
