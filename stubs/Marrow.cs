@@ -28,12 +28,9 @@ namespace Il2CppSLZ.Marrow
         public bool GetSecondaryInteractionButton() => secondaryButton;
     }
 
-    public sealed class MagazineState
+    public sealed class MagazineState : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
-        static long lastPointer;
         Data.CartridgeData? cartridge;
-        /// <summary>The native object's identity: one per magazine.</summary>
-        public IntPtr Pointer { get; } = new(++lastPointer);
         public int AmmoCount { get; private set; }
         public Data.CartridgeData? GetCartridgeData() => cartridge;
 

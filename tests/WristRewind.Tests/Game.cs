@@ -24,6 +24,8 @@ sealed class Game : IDisposable
     public readonly StringWriter Log = new();
     public readonly InputDevice Hand = InputDevices.GetDeviceAtXRNode(XRNode.LeftHand);
     readonly List<Rigidbody> moving = new();
+    /// <summary>What the game changes each frame besides moving bodies.</summary>
+    public Action? EachFrame;
     readonly TextWriter console = Console.Out;
     float roll;
 
@@ -80,6 +82,7 @@ sealed class Game : IDisposable
             Time.Advance(Dt);
             foreach (var body in moving)
                 if (!body.isKinematic) body.position += body.velocity * Dt;
+            EachFrame?.Invoke();
             if (Mod != null)
             {
                 Mod.OnUpdate();

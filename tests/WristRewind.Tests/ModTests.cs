@@ -120,8 +120,8 @@ public class ModTests
         Assert.Equal(present, box.position.x);
         game.Hand.SetFeatureValue(CommonUsages.isTracked, true);
         game.Grip(false);
-        game.Twist(0);
         ((BoolElement)game.Menu("Enabled")).Press();
+        game.Twist(0);
         game.Grip(true);
         var disabled = box.position.x;
         game.Twist(40, 0.5f);
