@@ -518,6 +518,7 @@ namespace UnityEngine.AI
 
         public bool Warp(Vector3 position)
         {
+            if (!isOnNavMesh) return false;
             transform.position = position;
             ResetPath();
             return true;

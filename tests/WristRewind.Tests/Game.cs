@@ -75,6 +75,17 @@ sealed class Game : IDisposable
         return box;
     }
 
+    /// <summary>Records a moving box for two seconds, then grips and twists the wrist to rewind it for half a second.</summary>
+    public Rigidbody Rewind(out float present)
+    {
+        var box = Box();
+        Run(2);
+        Grip(true);
+        present = box.position.x;
+        Twist(40, 0.5f);
+        return box;
+    }
+
     public void Run(float seconds)
     {
         for (var i = 0; i < Math.Round(seconds / Dt); i++)

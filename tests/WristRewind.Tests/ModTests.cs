@@ -16,15 +16,11 @@ public class ModTests
     public void RecordingWaitsForAStableRigAndUnloadCancelsTheScrub()
     {
         using var game = new Game(wait: false);
-        var box = game.Box();
         game.Run(2.9f);
         Assert.DoesNotContain("Recording active", game.Log.ToString());
         game.Run(0.3f);
         Assert.Contains("Scene discovery complete. Recording active.", game.Log.ToString());
-        game.Run(1);
-        game.Grip(true);
-        var present = box.position.x;
-        game.Twist(40, 0.5f);
+        var box = game.Rewind(out var present);
         Assert.True(box.position.x < present - 0.2f);
         Hooking.RaiseLevelUnloaded();
         Assert.Equal((present, false), (box.position.x, box.isKinematic));
@@ -89,11 +85,7 @@ public class ModTests
     public void F9ReturnsToThePresentAndTheGripMustBePressedAgain()
     {
         using var game = new Game();
-        var box = game.Box();
-        game.Run(2);
-        game.Grip(true);
-        var present = box.position.x;
-        game.Twist(40, 0.5f);
+        var box = game.Rewind(out var present);
         game.Key(Keyboard.current!.f9Key, true);
         Assert.Equal(present, box.position.x);
         game.Twist(60, 0.3f);
@@ -110,11 +102,7 @@ public class ModTests
     public void LostTrackingCancelsAndDisabledDoesNothing()
     {
         using var game = new Game();
-        var box = game.Box();
-        game.Run(2);
-        game.Grip(true);
-        var present = box.position.x;
-        game.Twist(40, 0.5f);
+        var box = game.Rewind(out var present);
         game.Hand.SetFeatureValue(CommonUsages.isTracked, false);
         game.Run(Game.Dt);
         Assert.Equal(present, box.position.x);
@@ -161,11 +149,7 @@ public class ModTests
     public void MenuCancelsARewindAndClearsTheHistory()
     {
         using var game = new Game();
-        var box = game.Box();
-        game.Run(2);
-        game.Grip(true);
-        var present = box.position.x;
-        game.Twist(40, 0.5f);
+        var box = game.Rewind(out var present);
         ((FunctionElement)game.Menu("Cancel rewind")).Press();
         Assert.Equal(present, box.position.x);
         game.Grip(false);
@@ -196,10 +180,7 @@ public class ModTests
     public void WristLabelShowsTheRewindOverTheHandUnlessTurnedOff()
     {
         using var game = new Game();
-        game.Box();
-        game.Run(2);
-        game.Grip(true);
-        game.Twist(40, 0.5f);
+        game.Rewind(out _);
         var label = Object.FindObjectsOfType<TextMesh>().Single();
         Assert.Matches(@"^REWIND  1\.\dx\n-0\.[45]\ds$", label.text);
         Assert.Equal(Player.LeftHand!.transform.position + Vector3.up * 0.12f, label.transform.position);
@@ -212,10 +193,7 @@ public class ModTests
     public void SigilStandsOnTheHandWhileScrubbingThenFades()
     {
         using var game = new Game();
-        game.Box();
-        game.Run(2);
-        game.Grip(true);
-        game.Twist(40, 0.3f);
+        game.Rewind(out _);
         var sigil = Object.FindObjectsOfType<Transform>().Single(t => t.name == "WristRewind time sigil");
         var hand = Player.LeftHand!.transform;
         Assert.Equal(hand.position + hand.forward * 0.13f, sigil.position);
@@ -229,13 +207,10 @@ public class ModTests
     public void TimeSoundsCueTheStartLoopTheRewindAndCueTheStop()
     {
         using var game = new Game();
-        game.Box();
-        game.Run(2);
-        game.Grip(true);
+        game.Rewind(out _);
         var sources = Object.FindObjectsOfType<AudioSource>().Where(s => s.name == "WristRewind time audio").ToArray();
         var cues = sources.Single(s => !s.clip);
         Assert.Equal("WristRewind start", cues.lastOneShot?.name);
-        game.Twist(40, 0.3f);
         Assert.True(sources.Single(s => s.clip?.name == "WristRewind rewind").isPlaying);
         game.Grip(false);
         Assert.Equal("WristRewind stop", cues.lastOneShot?.name);
