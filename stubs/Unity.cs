@@ -440,7 +440,7 @@ namespace UnityEngine
 
     public sealed class Shader : Object
     {
-        static readonly Dictionary<string, Shader> builtIn = new[] { "Sprites/Default", "Standard" }.ToDictionary(n => n, n => new Shader { name = n });
+        static readonly Dictionary<string, Shader> builtIn = new[] { "Sprites/Default" }.ToDictionary(n => n, n => new Shader { name = n });
         public static Shader? Find(string name) => builtIn.GetValueOrDefault(name);
     }
 
