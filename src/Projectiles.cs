@@ -514,8 +514,8 @@ internal sealed class Projectiles : IDisposable
         frozenProjectiles.Clear();
         foreach (var memory in observed.Values)
         {
-            // Resets per-bullet timing and position to the resumed clock and pose, so the first Poll does not see a
-            // large elapsed time or a jump.
+            // Resets per-bullet timing and position to the resumed clock and pose, so the first
+            // Poll does not see a large elapsed time or a jump.
             memory.Seen = time;
             if (memory.Projectile != null) memory.Position = memory.Projectile.transform.position;
             memory.Lifetime.Rebase(time);
