@@ -1,6 +1,7 @@
 using BoneLib;
 using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Utilities;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -26,6 +27,9 @@ sealed class Game : IDisposable
     readonly List<Rigidbody> moving = new();
     /// <summary>What the game changes each frame besides moving bodies.</summary>
     public Action? EachFrame;
+    /// <summary>The controller that Grip and Twist drive: the left XR device unless a test points them elsewhere.</summary>
+    public Action<bool> GripInput;
+    public Action<Quaternion> TurnInput;
     readonly TextWriter console = Console.Out;
     float roll;
 
@@ -44,6 +48,9 @@ sealed class Game : IDisposable
         Player.RightHand = Make("Right hand", new(0.3f, 1.2f, 0.3f), rig.physicsRig.transform).AddComponent<Hand>();
         Page.Root = new("Root", Color.white);
         Keyboard.current = new();
+        MarrowGame.xr = null;
+        GripInput = down => Hand.SetFeatureValue(CommonUsages.grip, down ? 1f : 0f);
+        TurnInput = rotation => Hand.SetFeatureValue(CommonUsages.deviceRotation, rotation);
         Hand.SetFeatureValue(CommonUsages.isTracked, true);
         Hand.SetFeatureValue(CommonUsages.grip, 0f);
         Hand.SetFeatureValue(CommonUsages.deviceRotation, Quaternion.identity);
@@ -107,7 +114,7 @@ sealed class Game : IDisposable
 
     public void Grip(bool down)
     {
-        Hand.SetFeatureValue(CommonUsages.grip, down ? 1f : 0f);
+        GripInput(down);
         Run(Dt);
     }
 
@@ -117,7 +124,7 @@ sealed class Game : IDisposable
         do
         {
             roll += Math.Clamp(degrees - roll, -20, 20);
-            Hand.SetFeatureValue(CommonUsages.deviceRotation, Quaternion.Euler(0, 0, roll));
+            TurnInput(Quaternion.Euler(0, 0, roll));
             Run(Dt);
         } while (roll != degrees);
         Run(seconds);

@@ -1,6 +1,8 @@
 using System.Text.RegularExpressions;
 using BoneLib;
 using BoneLib.BoneMenu;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Utilities;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -65,6 +67,35 @@ public class ModTests
         var inverted = box.position.x;
         game.Twist(-40, 0.5f);
         Assert.True(box.position.x < inverted - 0.2f);
+    }
+
+    [Fact]
+    public void TheGameControllerThenTheRigControllerRewindOnTheRightHand()
+    {
+        using var game = new Game();
+        ((BoolElement)game.Menu("Use right hand")).Press();
+        var marrow = new MarrowXRController { IsConnected = true, IsTracking = true };
+        MarrowGame.xr = new() { RightController = marrow };
+        game.GripInput = down => marrow.GripButton = down;
+        game.TurnInput = rotation => marrow.Rotation = rotation;
+        var box = game.Rewind(out var present);
+        Assert.True(box.position.x < present - 0.2f);
+        game.Key(Keyboard.current!.f8Key, true);
+        Assert.Contains("input=Marrow", game.Log.ToString());
+        game.Key(Keyboard.current.f8Key, false);
+        game.Grip(false);
+        game.Twist(0);
+        var rig = Game.Make("Right controller", Vector3.zero, Player.RigManager!.transform).AddComponent<BaseController>();
+        Player.RightController = rig;
+        MarrowGame.xr = null;
+        game.GripInput = down => rig.gripForce = down ? 1 : 0;
+        game.TurnInput = rotation => rig.transform.rotation = rotation;
+        game.Grip(true);
+        var again = box.position.x;
+        game.Twist(40, 0.5f);
+        Assert.True(box.position.x < again - 0.2f);
+        game.Key(Keyboard.current.f8Key, true);
+        Assert.Contains("input=Controller", game.Log.ToString());
     }
 
     [Fact]
