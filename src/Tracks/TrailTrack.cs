@@ -30,11 +30,13 @@ internal sealed class TrailTrack : Track<TrailFrame>
 
     private TrailFrame Read(int limit)
     {
-        int count = Math.Min(trail != null ? trail.positionCount : line!.positionCount, limit);
+        int total = trail != null ? trail.positionCount : line!.positionCount;
+        int count = Math.Min(total, limit);
         var result = new Vector3[count];
         for (int i = 0; i < count; i++)
         {
-            var point = trail != null ? trail.GetPosition(i) : line!.GetPosition(i);
+            // A trail's newest points are at its end, by the object, so a capped read keeps those.
+            var point = trail != null ? trail.GetPosition(total - count + i) : line!.GetPosition(i);
             // Only a LineRenderer can hold local-space points; they are converted so every stored
             // frame is in world space.
             result[i] = line != null && !line.useWorldSpace
@@ -101,12 +103,12 @@ internal sealed class TrailTrack : Track<TrailFrame>
     public override void Release(bool commit, double time)
     {
         if (preview != null) preview.enabled = false;
-        var frame = commit ? selected : live;
+        var frame = (commit ? selected : live) ?? live;
         if (Owned && frozen)
         {
             // Falls back to the live frame when nothing was selected, so a failed sample on commit
-            // restores the pre-freeze visibility.
-            source.enabled = (frame ?? live)?.Enabled == true;
+            // restores the pre-freeze points and visibility.
+            source.enabled = frame?.Enabled == true;
             if (trail != null)
             {
                 trail.Clear();
