@@ -64,7 +64,7 @@ internal sealed class TimeWindow
     public bool Begin()
     {
         // Needs at least 0.15 s of recorded time before scrubbing can begin.
-        if (Scrubbing || Now < 0.15d) return false;
+        if (Scrubbing || Now - Oldest < 0.15d) return false;
         Cursor = Now;
         PlaybackRate = 0;
         Scrubbing = true;
