@@ -29,9 +29,9 @@ internal sealed class History<T>(int capacity)
         values[i] = value;
     }
 
-    public bool Sample(double time, out T first, out T second, out float blend)
+    public bool Sample(double time, out T before, out T after, out float blend)
     {
-        first = second = default!; blend = 0;
+        before = after = default!; blend = 0;
         // Small tolerance lets a time equal to Oldest survive rounding; times after Newest clamp
         // to the newest sample.
         if (Count == 0 || !double.IsFinite(time) || time < Oldest - 0.000001d) return false;
@@ -43,7 +43,7 @@ internal sealed class History<T>(int capacity)
             if (times[Index(mid)] <= time) lower = mid; else upper = mid - 1;
         }
         int a = Index(lower), b = Index(Math.Min(lower + 1, Count - 1));
-        first = values[a]; second = values[b];
+        before = values[a]; after = values[b];
         double span = times[b] - times[a];
         // Example: samples at 1.0 and 1.5, time 1.2 gives blend 0.4.
         blend = span > 0 ? (float)Math.Clamp((time - times[a]) / span, 0d, 1d) : 0;
