@@ -92,12 +92,12 @@ internal sealed class TrailTrack : Track<TrailFrame>
             return;
         }
         selected = from;
-        var line = Preview();
+        var view = Preview();
         // A single point cannot draw a line, so the preview is hidden for frames with fewer than
         // two points.
-        line.enabled = from.Enabled && from.Points.Length > 1;
-        line.positionCount = from.Points.Length;
-        for (int i = 0; i < from.Points.Length; i++) line.SetPosition(i, from.Points[i]);
+        view.enabled = from.Enabled && from.Points.Length > 1;
+        view.positionCount = from.Points.Length;
+        for (int i = 0; i < from.Points.Length; i++) view.SetPosition(i, from.Points[i]);
     }
 
     public override void Release(bool commit, double time)
