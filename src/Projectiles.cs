@@ -85,9 +85,9 @@ internal sealed class Projectiles : IDisposable
             var travel = MathF.Max(1.0f, MathF.Abs(pose.Speed)) * (float)elapsed * 2.0f + 1.0f;
             // A large jump with a stable trail identity means the native object
             // was already activated or rebound. Adopt it without fake motion.
-            var dropped = owned && (pose.Position - memory.Position).sqrMagnitude > travel * travel;
-            var discovered = memory.Lifetime.Observe(visible, projectile.isFinished, dropped, projectile._lastFrameUdate, now);
-            if (discovered)
+            var jumped = owned && (pose.Position - memory.Position).sqrMagnitude > travel * travel;
+            var started = memory.Lifetime.Observe(visible, projectile.isFinished, jumped, projectile._lastFrameUdate, now);
+            if (started)
             {
                 Spawn(projectile);
             }
@@ -111,7 +111,7 @@ internal sealed class Projectiles : IDisposable
                 var tip = (first - pose.Position).sqrMagnitude < (last - pose.Position).sqrMagnitude ? first : last;
                 // This fallback archives a consumed trail. A wholly new trail can restart at the
                 // current aggregate size, so require a point beyond the count first observed.
-                var consumed = !owned && !discovered && projectile.isFinished && (count > memory.TrailCount || tip != memory.TrailTip);
+                var consumed = !owned && !started && projectile.isFinished && (count > memory.TrailCount || tip != memory.TrailTip);
                 if (consumed)
                 {
                     ArchiveTrail(projectile, trail, count);
@@ -377,12 +377,12 @@ internal sealed class Projectiles : IDisposable
         }
 
         // Frozen bullets are disabled again on every playback step.
-        foreach (var observed in frozenProjectiles)
+        foreach (var projectile in frozenProjectiles)
         {
-            if (observed.Projectile != null)
+            if (projectile.Projectile != null)
             {
                 // Keep frozen projectiles disabled while playback is shown.
-                observed.Projectile.enabled = false;
+                projectile.Projectile.enabled = false;
             }
         }
 
@@ -407,8 +407,8 @@ internal sealed class Projectiles : IDisposable
                 // Draws a 9-point ribbon covering the last 35 ms before the playback time, at 35/8
                 // ms steps. It never reaches back before Born.
                 var at = Math.Max(shot.Born, time - 0.035 + i * 0.035 / 8.0);
-                shot.History.Sample(at, out var near, out var far, out var distance);
-                line.SetPosition(i, Vector3.LerpUnclamped(near.Position, far.Position, distance));
+                shot.History.Sample(at, out var near, out var far, out var fraction);
+                line.SetPosition(i, Vector3.LerpUnclamped(near.Position, far.Position, fraction));
             }
         }
     }
