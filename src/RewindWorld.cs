@@ -141,7 +141,7 @@ internal sealed class RewindWorld : IDisposable
                if (!pair.Value.Alive || !Eligible(pair.Value.Source)) stale.Add(pair.Key);
            foreach (var key in stale)
            {
-               Safe(tracks![key], tracks[key].Dispose);
+               Safe(tracks[key], tracks[key].Dispose);
                tracks.Remove(key);
                // Item1 is the category index, keeping the per-category counts matching the
                // dictionary.
