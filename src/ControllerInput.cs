@@ -44,12 +44,12 @@ internal static class ControllerInput
         // disconnected one gives default instead.
         if (marrow is null && player != null && player.gameObject.activeInHierarchy)
         {
-            var rig = player.GetGripForce();
+            var gripForce = player.GetGripForce();
             var secondary = player.GetSecondaryInteractionButton();
             var transform = player.transform;
             // The stronger of the two grip readings wins, so a missing XR axis (0) never hides the
             // rig's grip force.
-            return ControlInput.Create(InputSource.Controller, MathF.Max(force, rig), secondary, true, Convert(transform.rotation), held);
+            return ControlInput.Create(InputSource.Controller, MathF.Max(force, gripForce), secondary, true, Convert(transform.rotation), held);
         }
 
         return default;

@@ -52,9 +52,9 @@ internal sealed class TimeAudio : IDisposable
     rewindGain += ((active && rate < -.02f ? 1 : 0) - rewindGain) * blend;
     forwardGain += ((active && rate > .02f ? 1 : 0) - forwardGain) * blend;
     // Pitch follows speed up to 4x: at rate -2 the rewind loop plays at 0.8 + 2 * 0.08 = 0.96.
-    var colour = Math.Clamp(MathF.Abs(rate), 0, 4);
-    Loop(rewind!, rewindGain * volume, .8f + colour * .08f);
-    Loop(forward!, forwardGain * volume, .95f + colour * .08f);
+    var speed = Math.Clamp(MathF.Abs(rate), 0, 4);
+    Loop(rewind!, rewindGain * volume, .8f + speed * .08f);
+    Loop(forward!, forwardGain * volume, .95f + speed * .08f);
   }
 
   static void Loop(AudioSource source, float volume, float pitch)

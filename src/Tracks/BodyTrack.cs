@@ -181,7 +181,7 @@ internal sealed class BodyTrack : Track<BodyState>
     {
         // If a pose was already applied, any gap between the transform and that pose means
         // something moved the body while frozen; it is folded into PositionError.
-        var severed = Applied;
+        var wasApplied = Applied;
         Applied = false;
         sampled = false;
         // A failed sample leaves Applied false and keeps the previous selected pose.
@@ -197,7 +197,7 @@ internal sealed class BodyTrack : Track<BodyState>
         Unpack();
         sampled = true;
         appliedTime = time;
-        if (severed)
+        if (wasApplied)
         {
             PositionError = MathF.Max(
                 PositionError,

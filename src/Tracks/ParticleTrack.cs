@@ -53,9 +53,9 @@ namespace WristRewind.Tracks
             }
             // Time is interpolated only within one seed run and across gaps of at most 0.25 s;
             // e.g. 1.0 and 1.2 at blend 0.5 give 1.1. A reset or seed change uses the older time.
-            float wrapper = older.Seed == newer.Seed && newer.Time >= older.Time && newer.Time - older.Time <= .25f
+            float effectTime = older.Seed == newer.Seed && newer.Time >= older.Time && newer.Time - older.Time <= .25f
                 ? older.Time + (newer.Time - older.Time) * blend : older.Time;
-            selected = older with { Time = wrapper };
+            selected = older with { Time = effectTime };
             bool replayable = Replayable(live) && Replayable(selected.Value);
             if (!replayable)
             {
